@@ -117,7 +117,7 @@ namespace eagleCameraRemoveDriver
             StreamReader reader = cmd.StandardOutput;
             string output = reader.ReadToEnd();
             cmd.WaitForExit();
-            File.WriteAllText(Directory.GetCurrentDirectory() + @"\enumDrivers.txt", output);
+            File.WriteAllText(Path.Combine(Directory.GetCurrentDirectory(), "enumDrivers.txt"), output);
         }
 
         // generateQccamOemInfList() function is for generating qccam Oem list from enumDrivers.txt
@@ -130,7 +130,7 @@ namespace eagleCameraRemoveDriver
             List<string> qccamList = new List<string>();
             string output = "";
 
-            output = File.ReadAllText(Directory.GetCurrentDirectory() + @"\enumDrivers.txt");
+            output = File.ReadAllText(Path.Combine(Directory.GetCurrentDirectory(), "enumDrivers.txt"));
             string[] source = Regex.Split(output, "Published Name:", RegexOptions.IgnoreCase);
             foreach (String item in source)
             {
@@ -169,7 +169,7 @@ namespace eagleCameraRemoveDriver
             }
 
             // write a uninstallBatch.bat file using created template above.
-            File.WriteAllText(Directory.GetCurrentDirectory() + @"\uninstallBatch.bat", final);
+            File.WriteAllText(Path.Combine(Directory.GetCurrentDirectory(), "uninstallBatch.bat"), final);
 
             // after uninstallBatch.bat is created, call processstart method and execute it
             // by setting runas to Administrator and createNoWindow to true(If false, command prompt is shown)
@@ -191,7 +191,7 @@ namespace eagleCameraRemoveDriver
             // get enumDrivers enumerated from enumDrivers method.
             enumDrivers();
             string output = "";
-            output = File.ReadAllText(Directory.GetCurrentDirectory() + @"\enumDrivers.txt");
+            output = File.ReadAllText(Path.Combine(Directory.GetCurrentDirectory(), "enumDrivers.txt"));
 
             string[] source = Regex.Split(output, "Published Name:", RegexOptions.IgnoreCase);
             foreach (String item in source)
