@@ -171,16 +171,23 @@ namespace eagleCameraRemoveDriver
             // write a uninstallBatch.bat file using created template above.
             File.WriteAllText(Path.Combine(Directory.GetCurrentDirectory(), "uninstallBatch.bat"), final);
 
-            // after uninstallBatch.bat is created, call processstart method and execute it
-            // by setting runas to Administrator and createNoWindow to true(If false, command prompt is shown)
-            var processInfo = new ProcessStartInfo("cmd.exe", @"/c""uninstallBatch.bat""");
+            // after uninstallBatch.bat is created, call processstart method and execute it by its full path,
+            // setting runas to Administrator (runas needs UseShellExecute) and a hidden window (If not, command prompt is shown)
+            var processInfo = new ProcessStartInfo("cmd.exe", @"/c""" + Path.Combine(Directory.GetCurrentDirectory(), "uninstallBatch.bat") + @"""");
             processInfo.Verb = "runas";
-            processInfo.CreateNoWindow = true;
-            processInfo.UseShellExecute = false;
+            processInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            processInfo.UseShellExecute = true;
 
             // wait until uninstallBatch.bat is done.
-            Process enableCamera = Process.Start(processInfo);
-            enableCamera.WaitForExit();
+            try
+            {
+                Process enableCamera = Process.Start(processInfo);
+                enableCamera.WaitForExit();
+            }
+            catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == 1223)
+            {
+                // 1223 is ERROR_CANCELLED: the Administrator prompt was declined, checkQccamDriver() reports what is left.
+            }
         }
 
         // checkQccamDriver() function is for checking the remained oem qccam 3pp driver Again, after uninstallation to check the result from method uninstallQccamDriver()
