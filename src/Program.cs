@@ -64,19 +64,19 @@ namespace eagleCameraRemoveDriver
             uninstallQccamDriver(existQccamOemInf);
 
             // Below list is to contain applicable qccam oem list after uninstallation was done.
-            List<string> restQcccamOemInf = new List<string>();
+            List<string> restQccamOemInf = new List<string>();
 
             // method to check if applicable a list of qccam exists.
-            restQcccamOemInf = checkQccamDriver();
+            restQccamOemInf = checkQccamDriver();
 
             // flag == 1 indicates that driver haven't been removed yet fully.
             if (flag == 1)
             {
                 int num = 0;
                 // notify that remaining list.
-                foreach (string item in restQcccamOemInf)
+                foreach (string item in restQccamOemInf)
                 {
-                    Console.WriteLine("FAILED! : " + restQcccamOemInf[num] + " still exists.");
+                    Console.WriteLine("FAILED! : " + restQccamOemInf[num] + " still exists.");
                     num = num + 1;
                 }
 
