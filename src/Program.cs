@@ -181,8 +181,8 @@ namespace eagleCameraRemoveDriver
             // wait until uninstallBatch.bat is done.
             try
             {
-                Process enableCamera = Process.Start(processInfo);
-                enableCamera.WaitForExit();
+                Process uninstallBatch = Process.Start(processInfo);
+                uninstallBatch.WaitForExit();
             }
             catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == 1223)
             {
