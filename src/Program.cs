@@ -141,8 +141,7 @@ namespace eagleCameraRemoveDriver
                     {
                         if (value.Contains("Original Name:")&&value.Contains("qccam"))
                         {
-                          var data = lst[0].Trim();
-                          qccamList.Add(data);
+                          qccamList.Add(lst[0].Trim());
                         }
                     }
                 }
@@ -211,8 +210,7 @@ namespace eagleCameraRemoveDriver
                         if (value.Contains("Original Name:") && value.Contains("qccam"))
                         {
                             flag = 1;
-                            var data = lst[0].Trim();
-                            qccamList.Add(data);
+                            qccamList.Add(lst[0].Trim());
                         }
                     }
                 }
