@@ -168,11 +168,12 @@ namespace eagleCameraRemoveDriver
             }
 
             // write a uninstallBatch.bat file using created template above.
-            File.WriteAllText(Path.Combine(Directory.GetCurrentDirectory(), "uninstallBatch.bat"), final);
+            string batchPath = Path.Combine(Directory.GetCurrentDirectory(), "uninstallBatch.bat");
+            File.WriteAllText(batchPath, final);
 
             // after uninstallBatch.bat is created, call processstart method and execute it by its full path,
             // setting runas to Administrator (runas needs UseShellExecute) and a hidden window (If not, command prompt is shown)
-            var processInfo = new ProcessStartInfo("cmd.exe", @"/c""" + Path.Combine(Directory.GetCurrentDirectory(), "uninstallBatch.bat") + @"""");
+            var processInfo = new ProcessStartInfo("cmd.exe", @"/c""" + batchPath + @"""");
             processInfo.Verb = "runas";
             processInfo.WindowStyle = ProcessWindowStyle.Hidden;
             processInfo.UseShellExecute = true;
